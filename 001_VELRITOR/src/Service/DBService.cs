@@ -1,0 +1,55 @@
+using VELRITOR.Model;
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace VELRITOR.Service
+{
+    public class DBService : IDBService
+    {
+        private readonly string connectionString;
+
+        public DBService(IConnectionStringProvider ConnectionStringProvider) => connectionString = ConnectionStringProvider.GetConnectionString();
+
+        public void AppendSearchClauseToCommand(string searchString, string columns, SqlCommand dbCommand)
+        {
+            var searchStrings = searchString.Split();
+            var splitColumns = columns.Split(',');
+            StringBuilder searchClauseBuilder = new StringBuilder();
+            var paramId = 0;
+
+            foreach (var searchs in searchStrings)
+            {
+                foreach (string selectedColumn in splitColumns)
+                {
+                    searchClauseBuilder.AppendFormat(" or ({0} like @{1})", selectedColumn, paramId);
+                }
+                searchClauseBuilder.AppendFormat(" OR (ahtel + '-' + htel like @{0}) OR (abtel + '-' + btel like @{0}) ", paramId);
+
+                SqlParameter searchParam = dbCommand.CreateParameter();
+                searchParam.ParameterName = "@" + paramId;
+                searchParam.Value = string.Format("{0}{1}{0}", "%", searchs);
+
+                dbCommand.Parameters.Add(searchParam);
+                paramId++;
+            }
+            searchClauseBuilder.AppendFormat(" ORDER BY {0} ", columns);
+            dbCommand.CommandText += searchClauseBuilder.ToString().Substring(3);
+        }
+
+        public async Task<IDataReader> GetReader(SqlCommand cmd)
+        {
+            var connection = new SqlConnection(connectionString);
+            using (cmd)
+            {
+                cmd.Connection = connection;
+                await connection.OpenAsync();
+                return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
+            }
+        }
+
+        public SqlConnection CreateConnection() => new SqlConnection(connectionString);
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Web;
+using System.Web.Caching;
+using System.Web.Http;
+
+namespace NORSATEC.Controllers
+{
+    public class SettingsController : VelriTorController
+    {
+        public HttpResponseMessage Get()
+        {
+            HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK);
+            // This content is always overwritten below before the response is returned.
+            response.Content = new HttpMessageContent(Request);
+            // <setting up caching>
+            if (HttpRuntime.Cache["settingsPage"] == null)
+            {
+                // Read the file to save to server cache so we can use the cache instead of reading from disk on successive requests.
+                string p = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"\static\index.html");
+                // Add does not replace an existing entry, so a concurrent request that filled the
+                // slot first keeps its copy. The entry expires an absolute 60 minutes after it was
+                // added.
+                HttpRuntime.Cache.Add("settingsPage", p, null, DateTime.Now.AddMinutes(60), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
+            }
+            // The cached entry could expire between the check above and this read, which would
+            // give a null string here.
+            response.Content = new StringContent((String)HttpRuntime.Cache["settingsPage"]);
+            response.Content.Headers.ContentType = new MediaTypeHeaderValue("text/html");
+            // Setup the response to be cached on client for 60 minutes (browser will store file in temp directory)
+            response.Headers.CacheControl = new CacheControlHeaderValue();
+            // Private stops shared proxies from storing the page. Only the browser keeps it for
+            // the hour.
+            response.Headers.CacheControl.Private = true;
+            response.Headers.CacheControl.MaxAge = TimeSpan.FromMinutes(60);
+            // </setting up caching>
+
+            return response;
+        }
+    }
+
+
+}
