@@ -1,7 +1,6 @@
 using VELRITOR.Infrastructure;
 using VELRITOR.Infrastructure.Validators;
 using VELRITOR.Model;
-using VELRITOR.Translator;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

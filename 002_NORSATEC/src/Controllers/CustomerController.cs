@@ -60,7 +60,7 @@ namespace NORSATEC.Controllers
         /// <returns>Http 200 OK  with json data about customer</returns>
         public async Task<HttpResponseMessage> Get()
         {
-            var result = await svc.GetCustomerList();
+            var result = await svc.GetNewest(getRequestTopCount(100));
 
             return Request.CreateResponse(HttpStatusCode.OK, createCustomerState(result));
         }
@@ -97,7 +97,7 @@ namespace NORSATEC.Controllers
         {
             // The search text is unescaped a second time. For example, "a%2520b" is decoded by
             // routing to "a%20b" and then here to "a b".
-            var result = await svc.GetCustomerList(Uri.UnescapeDataString(searchText));
+            var result = await svc.Search(Uri.UnescapeDataString(searchText), getRequestTopCount(100));
 
             return Request.CreateResponse(HttpStatusCode.OK, createCustomerState(result));
         }
@@ -109,7 +109,7 @@ namespace NORSATEC.Controllers
         /// <returns>Http 200 OK  with json data about customer</returns>
         public async Task<HttpResponseMessage> Get(int id)
         {
-            var result = await svc.GetDetail(id);
+            var result = await svc.GetById(id);
 
             // A single customer is wrapped in a list so it has the same response shape as the list
             // endpoints.
@@ -146,7 +146,8 @@ namespace NORSATEC.Controllers
         {
             // The route id is not passed to Update, so the customer that gets changed is whatever
             // CreateCustomerFromDynamic reads from the body.
-            var modifiedCust = await svc.Update(CustomerDBService.CreateCustomerFromDynamic(customerUpdate));
+            Customer modifiedCust = CustomerDBService.CreateCustomerFromDynamic(customerUpdate);
+            await svc.Update(modifiedCust);
 
             return Request.CreateResponse(HttpStatusCode.OK, createCustomerState(new List<Customer>() { modifiedCust }));
         }

@@ -48,7 +48,7 @@ namespace NORSATEC.Controllers
         public async Task<HttpResponseMessage> Get()
         {
             // The list size defaults to 100 unless the caller sends the top-count header.
-            var result = await svc.GetAll(getRequestTopCount(100));
+            var result = await svc.GetNewest(getRequestTopCount(100));
 
             var response = Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
@@ -71,7 +71,7 @@ namespace NORSATEC.Controllers
         // GET Search
         public async Task<HttpResponseMessage> Get(string searchText)
         {
-            var result = await svc.SearchAll(searchText, getRequestTopCount(100));
+            var result = await svc.Search(searchText, getRequestTopCount(100));
 
             var response = Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
@@ -85,7 +85,7 @@ namespace NORSATEC.Controllers
         {
             // A missing id is passed to the state factory as is. Unlike Put, there is no NotFound
             // branch here.
-            var result = await svc.GetByID(id);
+            var result = await svc.GetById(id);
 
             var response = Request.CreateResponse<VehicleState>(
                 HttpStatusCode.OK,
@@ -146,15 +146,11 @@ namespace NORSATEC.Controllers
         public async Task<HttpResponseMessage> Put(int id, [FromBody]dynamic vehicleUpdate)
         {
             //Get current record
-            var record = await svc.GetByID(id);
+            var record = await svc.GetById(id);
             //Is there anything to update?
             if (record != null)
             {
-                // Only Notes, PriceRates and Name can change. A field that is absent or null in
-                // the body keeps its stored value.
-                if (vehicleUpdate["Notes"] != null) record.Notes = vehicleUpdate["Notes"];
-                if (vehicleUpdate["PriceRates"] != null) record.PriceRates = vehicleUpdate["PriceRates"];
-                if (vehicleUpdate["Name"] != null) record.Name = vehicleUpdate["Name"];
+                VehicleDBService.UpdateVehicleFromDynamic(vehicleUpdate, record);
                 //Send update request
                 await svc.Update(record);
                 return Request.CreateResponse(HttpStatusCode.OK);
