@@ -490,13 +490,13 @@ namespace VELRITOR.Service
         public async Task<IEnumerable<Vehicle>> SearchVehiclesByCustomer(int customerId, string searchString)
         {
             // The open parenthesis keeps the appended search predicates grouped under the customer
-            // filter. The closing one is appended right after.
+            // filter. The search clause ends with its ORDER BY, so the closing one goes in before it.
             string sql = $"SELECT {Columns} {join} WHERE c.cusid = @customerId AND ( ";
 
             SqlCommand cmd = new SqlCommand();
             cmd.CommandText = sql;
             dbService.AppendSearchClauseToCommand(searchString, Columns, cmd);
-            cmd.CommandText += ")";
+            cmd.CommandText = cmd.CommandText.Insert(cmd.CommandText.LastIndexOf(" ORDER BY "), ")");
             // Parameters are named, so adding this one after the search clause is built does not
             // affect binding.
             cmd.Parameters.AddWithValue("@customerId", customerId);
