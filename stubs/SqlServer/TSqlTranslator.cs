@@ -175,7 +175,6 @@ namespace SqlServer
                 var type = Convert.ToString(args[2], CultureInfo.InvariantCulture).ToLowerInvariant();
                 if (type.StartsWith("datetime") || type == "date")
                     return DateTime.Parse(node.InnerText, CultureInfo.InvariantCulture).ToString(DateTimeFormat, CultureInfo.InvariantCulture);
-                if (type.Contains("int")) return long.Parse(node.InnerText, CultureInfo.InvariantCulture);
                 return node.InnerText;
             }
         }

@@ -209,11 +209,9 @@ namespace SqlServer
             try
             {
                 skipAllHeaders(request);
-                int nameLength = request.UShort();
-                bool isExecuteSql = nameLength == 0xFFFF
-                    ? request.UShort() == ProcSpExecuteSql
-                    : string.Equals(request.Unicode(nameLength), "sp_executesql", StringComparison.OrdinalIgnoreCase);
-                if (!isExecuteSql) throw new NotSupportedException("Only sp_executesql is supported.");
+                // SqlClient names sp_executesql by its procedure id.
+                if (request.UShort() != 0xFFFF || request.UShort() != ProcSpExecuteSql)
+                    throw new NotSupportedException("Only sp_executesql is supported.");
                 request.UShort();
 
                 var values = new List<SqliteParameter>();
@@ -244,26 +242,24 @@ namespace SqlServer
             {
                 case 0x26: // INTN
                 case 0x68: // BITN
-                case 0x6D: // FLTN
                 case 0x6F: // DATETIMN
                     request.Byte();
                     int length = request.Byte();
                     if (length == 0) return DBNull.Value;
                     var data = request.Bytes(length);
-                    if (type == 0x6D) return length == 4 ? BitConverter.ToSingle(data, 0) : BitConverter.ToDouble(data, 0);
-                    if (type == 0x6F) return readDateTime(data).ToString(TSqlTranslator.DateTimeFormat, CultureInfo.InvariantCulture);
+                    if (type == 0x6F)
+                        return BaseDate.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(BitConverter.ToUInt32(data, 4) * 10 / 3.0)
+                            .ToString(TSqlTranslator.DateTimeFormat, CultureInfo.InvariantCulture);
                     long value = 0;
                     for (int i = length - 1; i >= 0; i--) value = (value << 8) | data[i];
                     // Sign-extend the smaller integer types.
                     return length < 8 ? (value << (64 - 8 * length)) >> (64 - 8 * length) : value;
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
-                    bool isMax = request.UShort() == 0xFFFF;
+                    request.UShort();
                     request.Bytes(Collation.Length);
-                    if (isMax) return readPartiallyLengthPrefixed(request);
                     int byteLength = request.UShort();
                     return byteLength == 0xFFFF ? (object)DBNull.Value : request.Unicode(byteLength / 2);
-                case 0x63: // NTEXT
+                case 0x63: // NTEXT, for statements longer than 4000 characters
                     request.Int();
                     request.Bytes(Collation.Length);
                     int textLength = request.Int();
@@ -271,22 +267,6 @@ namespace SqlServer
                 default:
                     throw new NotSupportedException(string.Format("Parameter type 0x{0:X2} is not supported.", type));
             }
-        }
-
-        private static object readPartiallyLengthPrefixed(TdsReader request)
-        {
-            if (request.Long() == -1) return DBNull.Value;
-            var text = new StringBuilder();
-            for (int chunk; (chunk = request.Int()) > 0;)
-                text.Append(request.Unicode(chunk / 2));
-            return text.ToString();
-        }
-
-        private static DateTime readDateTime(byte[] data)
-        {
-            if (data.Length == 4)
-                return BaseDate.AddDays(BitConverter.ToUInt16(data, 0)).AddMinutes(BitConverter.ToUInt16(data, 2));
-            return BaseDate.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(BitConverter.ToUInt32(data, 4) * 10 / 3.0);
         }
 
         private void transaction(TdsReader request, TdsWriter output)
@@ -349,7 +329,7 @@ namespace SqlServer
             if (statements.Count == 0 && !inProcedure) output.Done(TokenDone, 0, 0);
         }
 
-        enum ColumnType { SmallInt, Int, BigInt, Bit, Float, DateTime, NVarChar, NVarCharMax }
+        enum ColumnType { SmallInt, Int, Bit, DateTime, NVarChar }
 
         private long writeResultSet(SqliteDataReader reader, TdsWriter output)
         {
@@ -395,22 +375,18 @@ namespace SqlServer
             declared = (declared ?? "").ToLowerInvariant();
             if (declared.Length > 0)
             {
-                if (declared.Contains("bigint")) return ColumnType.BigInt;
                 if (declared.Contains("smallint") || declared.Contains("tinyint")) return ColumnType.SmallInt;
                 if (declared.Contains("int")) return ColumnType.Int;
                 if (declared.StartsWith("bit")) return ColumnType.Bit;
                 if (declared.Contains("date") || declared.Contains("time")) return ColumnType.DateTime;
-                if (new[] { "float", "real", "double", "decimal", "numeric", "money" }.Any(declared.Contains)) return ColumnType.Float;
             }
             else if (values.Count > 0)
             {
-                if (values.All(v => v is long))
-                    return values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? ColumnType.Int : ColumnType.BigInt;
-                if (values.All(v => v is long || v is double)) return ColumnType.Float;
+                if (values.All(v => v is long)) return ColumnType.Int;
                 if (values.All(v => v is string && ((string)v == "" || isDateTime((string)v))) && values.Any(v => (string)v != ""))
                     return ColumnType.DateTime;
             }
-            return values.Any(v => Convert.ToString(v, CultureInfo.InvariantCulture).Length > 4000) ? ColumnType.NVarCharMax : ColumnType.NVarChar;
+            return ColumnType.NVarChar;
         }
 
         private static bool isDateTime(string text)
@@ -426,13 +402,11 @@ namespace SqlServer
             {
                 case ColumnType.SmallInt: output.Byte(0x26); output.Byte(2); break;
                 case ColumnType.Int: output.Byte(0x26); output.Byte(4); break;
-                case ColumnType.BigInt: output.Byte(0x26); output.Byte(8); break;
                 case ColumnType.Bit: output.Byte(0x68); output.Byte(1); break;
-                case ColumnType.Float: output.Byte(0x6D); output.Byte(8); break;
                 case ColumnType.DateTime: output.Byte(0x6F); output.Byte(8); break;
                 default:
                     output.Byte(0xE7);
-                    output.UShort(type == ColumnType.NVarCharMax ? 0xFFFF : 8000);
+                    output.UShort(8000);
                     output.Bytes(Collation);
                     break;
             }
@@ -444,23 +418,19 @@ namespace SqlServer
             switch (type)
             {
                 case ColumnType.SmallInt:
-                case ColumnType.Int:
-                case ColumnType.BigInt:
                     if (isNull) { output.Byte(0); break; }
-                    long number = Convert.ToInt64(value, CultureInfo.InvariantCulture);
-                    int size = type == ColumnType.SmallInt ? 2 : type == ColumnType.Int ? 4 : 8;
-                    output.Byte((byte)size);
-                    output.Bytes(BitConverter.GetBytes(number).Take(size).ToArray());
+                    output.Byte(2);
+                    output.Bytes(BitConverter.GetBytes(Convert.ToInt16(value, CultureInfo.InvariantCulture)));
+                    break;
+                case ColumnType.Int:
+                    if (isNull) { output.Byte(0); break; }
+                    output.Byte(4);
+                    output.Int(Convert.ToInt32(value, CultureInfo.InvariantCulture));
                     break;
                 case ColumnType.Bit:
                     if (isNull) { output.Byte(0); break; }
                     output.Byte(1);
                     output.Byte((byte)(Convert.ToBoolean(value, CultureInfo.InvariantCulture) ? 1 : 0));
-                    break;
-                case ColumnType.Float:
-                    if (isNull) { output.Byte(0); break; }
-                    output.Byte(8);
-                    output.Bytes(BitConverter.GetBytes(Convert.ToDouble(value, CultureInfo.InvariantCulture)));
                     break;
                 case ColumnType.DateTime:
                     if (isNull) { output.Byte(0); break; }
@@ -470,18 +440,11 @@ namespace SqlServer
                     output.Int((date.Date - BaseDate).Days);
                     output.Int((int)Math.Min(Math.Round(date.TimeOfDay.TotalMilliseconds * 0.3), 25919999));
                     break;
-                case ColumnType.NVarChar:
+                default:
                     if (isNull) { output.UShort(0xFFFF); break; }
                     var text = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
                     output.UShort(text.Length);
                     output.Bytes(text);
-                    break;
-                default:
-                    if (isNull) { output.Long(-1); break; }
-                    var longText = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
-                    output.Long(longText.Length);
-                    if (longText.Length > 0) { output.Int(longText.Length); output.Bytes(longText); }
-                    output.Int(0);
                     break;
             }
         }
@@ -510,7 +473,6 @@ namespace SqlServer
         public byte Byte() => Bytes(1)[0];
         public int UShort() => BitConverter.ToUInt16(Bytes(2), 0);
         public int Int() => BitConverter.ToInt32(Bytes(4), 0);
-        public long Long() => BitConverter.ToInt64(Bytes(8), 0);
         public string Unicode(int characters) => Encoding.Unicode.GetString(Bytes(characters * 2));
         public string BVarChar() => Unicode(Byte());
     }
