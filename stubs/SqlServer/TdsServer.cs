@@ -375,7 +375,7 @@ namespace SqlServer
             declared = (declared ?? "").ToLowerInvariant();
             if (declared.Length > 0)
             {
-                if (declared.Contains("smallint") || declared.Contains("tinyint")) return ColumnType.SmallInt;
+                if (declared.Contains("smallint")) return ColumnType.SmallInt;
                 if (declared.Contains("int")) return ColumnType.Int;
                 if (declared.StartsWith("bit")) return ColumnType.Bit;
                 if (declared.Contains("date") || declared.Contains("time")) return ColumnType.DateTime;
@@ -392,8 +392,7 @@ namespace SqlServer
         private static bool isDateTime(string text)
         {
             DateTime ignored;
-            return DateTime.TryParseExact(text, new[] { TSqlTranslator.DateTimeFormat, "yyyy-MM-dd HH:mm:ss" },
-                CultureInfo.InvariantCulture, DateTimeStyles.None, out ignored);
+            return DateTime.TryParseExact(text, TSqlTranslator.DateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out ignored);
         }
 
         private static void writeTypeInfo(ColumnType type, TdsWriter output)
