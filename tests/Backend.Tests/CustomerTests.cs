@@ -41,16 +41,18 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public async Task SearchCustomers_MatchesNamesAndTelephones()
+        public async Task SearchCustomers_MatchesNamesAndTelephones_AndExtraSpacesMatchNothingMore()
         {
             InsertCustomer(1, "Ada", "Lovelace", "416", "555-1234");
             InsertCustomer(2, "Grace", "Hopper", "905", "555-9876");
 
             var byName = await GetJson("api/customer?searchtext=hopp");
             var byTelephone = await GetJson("api/customer?searchtext=416-555");
+            var byWordsWithExtraSpaces = await GetJson("api/customer?searchtext=grace%20%20hopper%20");
 
             Assert.Equal(new[] { 2 }, byName["customers"].Select(c => (int)c["id"]));
             Assert.Equal(new[] { 1 }, byTelephone["customers"].Select(c => (int)c["id"]));
+            Assert.Equal(new[] { 2 }, byWordsWithExtraSpaces["customers"].Select(c => (int)c["id"]));
         }
 
         [Fact]

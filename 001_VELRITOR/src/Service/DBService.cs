@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace VELRITOR.Service
@@ -15,7 +16,9 @@ namespace VELRITOR.Service
 
         public void AppendSearchClauseToCommand(string searchString, string columns, SqlCommand dbCommand)
         {
-            var searchStrings = searchString.Split();
+            // Words are split on runs of white space, with none kept at either end, so that no
+            // empty term is made: "%%" would match every row.
+            var searchStrings = Regex.Split(searchString.Trim(), @"\s+");
             var splitColumns = columns.Split(',');
             StringBuilder searchClauseBuilder = new StringBuilder();
             var paramId = 0;
@@ -45,8 +48,17 @@ namespace VELRITOR.Service
             using (cmd)
             {
                 cmd.Connection = connection;
-                await connection.OpenAsync();
-                return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
+                try
+                {
+                    await connection.OpenAsync();
+                    return await cmd.ExecuteReaderAsync(CommandBehavior.CloseConnection);
+                }
+                catch
+                {
+                    // No reader owns the connection yet, so it is closed here.
+                    connection.Dispose();
+                    throw;
+                }
             }
         }
 
