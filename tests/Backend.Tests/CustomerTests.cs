@@ -56,16 +56,18 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public async Task GetCustomer_ReturnsThatCustomerWithItsSelfLink()
+        public async Task GetCustomer_ReturnsThatCustomerWithItsSelfLink_OrGives404ForAnUnknownId()
         {
             InsertCustomer(1, "Ada", "Lovelace", "416", "555-1234");
             InsertCustomer(2, "Grace", "Hopper");
 
             var customer = (await GetJson("api/customer/1"))["customers"].Single();
+            var unknown = await Send(HttpMethod.Get, "api/customer/9");
 
             Assert.Equal("Lovelace", (string)customer["lastName"]);
             Assert.Equal("4165551234", (string)customer["homeTelephone"]);
             Assert.Equal("http://localhost/api/customer/1", (string)customer["links"][0]["href"]);
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         }
 
         [Fact]

@@ -44,16 +44,18 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public async Task GetVehicle_ReturnsThatVehicleWithItsSelfLink()
+        public async Task GetVehicle_ReturnsThatVehicleWithItsSelfLink_OrGives404ForAnUnknownId()
         {
             insertThreeVehicles();
 
             var vehicle = await GetJson("api/vehicle/2");
+            var unknown = await Send(HttpMethod.Get, "api/vehicle/9");
 
             Assert.Equal("F150", (string)vehicle["model"]);
             Assert.Equal(2020, (int)vehicle["year"]);
             Assert.True((bool)vehicle["km"]);
             Assert.Equal("http://localhost/api/vehicle/2", (string)vehicle["links"][0]["href"]);
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         }
 
         [Fact]

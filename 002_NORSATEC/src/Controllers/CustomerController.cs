@@ -110,6 +110,8 @@ namespace NORSATEC.Controllers
         public async Task<HttpResponseMessage> Get(int id)
         {
             var result = await svc.GetById(id);
+            if (result == null)
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
 
             // A single customer is wrapped in a list so it has the same response shape as the list
             // endpoints.
@@ -144,9 +146,9 @@ namespace NORSATEC.Controllers
         [ClaimsAuthorizationActionFilter(ClaimType = AddUpdateCustomerPermission, ClaimValue = "Yes")]
         public async Task<HttpResponseMessage> Put(int id, dynamic customerUpdate)
         {
-            // The route id is not passed to Update, so the customer that gets changed is whatever
-            // CreateCustomerFromDynamic reads from the body.
+            // The route id, not the body's, decides which customer is changed.
             Customer modifiedCust = CustomerDBService.CreateCustomerFromDynamic(customerUpdate);
+            modifiedCust.Id = id;
             await svc.Update(modifiedCust);
 
             return Request.CreateResponse(HttpStatusCode.OK, createCustomerState(new List<Customer>() { modifiedCust }));

@@ -83,9 +83,9 @@ namespace NORSATEC.Controllers
         // GET Single
         public async Task<HttpResponseMessage> Get(int id)
         {
-            // A missing id is passed to the state factory as is. Unlike Put, there is no NotFound
-            // branch here.
             var result = await svc.GetById(id);
+            if (result == null)
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
 
             var response = Request.CreateResponse<VehicleState>(
                 HttpStatusCode.OK,
