@@ -17,18 +17,17 @@ namespace NORSATEC.Controllers
             // This content is always overwritten below before the response is returned.
             response.Content = new HttpMessageContent(Request);
             // <setting up caching>
-            if (HttpRuntime.Cache["settingsPage"] == null)
+            string p = (String)HttpRuntime.Cache["settingsPage"];
+            if (p == null)
             {
                 // Read the file to save to server cache so we can use the cache instead of reading from disk on successive requests.
-                string p = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"\static\index.html");
+                p = System.IO.File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"\static\index.html");
                 // Add does not replace an existing entry, so a concurrent request that filled the
                 // slot first keeps its copy. The entry expires an absolute 60 minutes after it was
                 // added.
                 HttpRuntime.Cache.Add("settingsPage", p, null, DateTime.Now.AddMinutes(60), Cache.NoSlidingExpiration, CacheItemPriority.Normal, null);
             }
-            // The cached entry could expire between the check above and this read, which would
-            // give a null string here.
-            response.Content = new StringContent((String)HttpRuntime.Cache["settingsPage"]);
+            response.Content = new StringContent(p);
             response.Content.Headers.ContentType = new MediaTypeHeaderValue("text/html");
             // Setup the response to be cached on client for 60 minutes (browser will store file in temp directory)
             response.Headers.CacheControl = new CacheControlHeaderValue();

@@ -16,9 +16,9 @@ namespace NORSATEC.Controllers
             {
                 try
                 {
-                    // A missing, non-numeric or out-of-range header value makes the conversion
-                    // throw, and the caller's default is then returned unchanged.
-                    count = Convert.ToInt32(Request.Headers.FirstOrDefault(f => (f.Key == TopCountRequest)).Value.FirstOrDefault());
+                    // A non-numeric or out-of-range header value makes the conversion throw, and
+                    // the caller's default is then returned unchanged. The name matches in any case.
+                    count = Convert.ToInt32(Request.Headers.GetValues(TopCountRequest).FirstOrDefault());
                 }
                 catch
                 {
