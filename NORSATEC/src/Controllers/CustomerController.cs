@@ -71,7 +71,7 @@ namespace NORSATEC.Controllers
         /// </summary>
         private StateModels.CustomersState createCustomerState(IEnumerable<Customer> result)
         {
-            var res = new StateModels.CustomersState()
+            return new StateModels.CustomersState()
             {
                 Customers = result.Select(i => stateFactory.Create(i)),
                 Links =
@@ -85,7 +85,6 @@ namespace NORSATEC.Controllers
                     }
                 }
             };
-            return res;
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Web.Http;
 using Tavis;
 using Tavis.Home;
 using Tavis.IANA;
-using NORSATEC.Infrastructure;
 
 namespace NORSATEC.Controllers
 {
@@ -17,13 +16,11 @@ namespace NORSATEC.Controllers
     {
         public HttpResponseMessage Get()
         {
-            // The result of this call is not used by the document built below.
-            var linkFactory = new VehicleLinkFactory(Request);
             var homedoc = new HomeDocument();
             // The root is built from the scheme, host and port only, plus "/api". Any
             // virtual-directory path in the request is dropped, so links assume the API sits at
             // the host root.
-            var apiRootLink = Request.RequestUri.GetLeftPart(UriPartial.Authority).ToString() + "/api";
+            var apiRootLink = Request.RequestUri.GetLeftPart(UriPartial.Authority) + "/api";
 
             var companyLink = new Link()
             {

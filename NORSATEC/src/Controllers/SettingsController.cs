@@ -14,8 +14,6 @@ namespace NORSATEC.Controllers
         public HttpResponseMessage Get()
         {
             HttpResponseMessage response = Request.CreateResponse(HttpStatusCode.OK);
-            // This content is always overwritten below before the response is returned.
-            response.Content = new HttpMessageContent(Request);
             // <setting up caching>
             string p = (String)HttpRuntime.Cache["settingsPage"];
             if (p == null)

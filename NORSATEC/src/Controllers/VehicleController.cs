@@ -50,11 +50,9 @@ namespace NORSATEC.Controllers
             // The list size defaults to 100 unless the caller sends the top-count header.
             var result = await svc.GetNewest(getRequestTopCount(100));
 
-            var response = Request.CreateResponse<VehiclesState>(
+            return Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
                 createVehicleState(result));
-
-            return response;
         }
 
         private VehiclesState createVehicleState(IEnumerable<Vehicle> result)
@@ -73,11 +71,9 @@ namespace NORSATEC.Controllers
         {
             var result = await svc.Search(searchText, getRequestTopCount(100));
 
-            var response = Request.CreateResponse<VehiclesState>(
+            return Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
                 createVehicleState(result));
-
-            return response;
         }
 
         // GET Single
@@ -87,11 +83,9 @@ namespace NORSATEC.Controllers
             if (result == null)
                 return new HttpResponseMessage(HttpStatusCode.NotFound);
 
-            var response = Request.CreateResponse<VehicleState>(
+            return Request.CreateResponse<VehicleState>(
                 HttpStatusCode.OK,
                 stateFactory.Create(result));
-
-            return response;
         }
 
         [Route("api/customer/{customerId}/vehicle")]
@@ -99,11 +93,9 @@ namespace NORSATEC.Controllers
         {
             var result = await svc.GetVehiclesByCustomer(customerId);
 
-            var response = Request.CreateResponse<VehiclesState>(
+            return Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
                 createVehicleState(result));
-
-            return response;
         }
 
         /// <summary>
@@ -116,11 +108,9 @@ namespace NORSATEC.Controllers
         {
             var result = await svc.SearchVehiclesByCustomer(customerId, searchText);
 
-            var response = Request.CreateResponse<VehiclesState>(
+            return Request.CreateResponse<VehiclesState>(
                 HttpStatusCode.OK,
                 createVehicleState(result));
-
-            return response;
         }
 
         // POST new
@@ -129,9 +119,7 @@ namespace NORSATEC.Controllers
         {
             //Create valid model from the body object
             Vehicle vehicle = VehicleDBService.CreateVehicleFromDynamic(vehicleNew);
-            // Writes go through the ReadWriteDBService cast, so the injected service must derive
-            // from it or this throws an InvalidCastException.
-            var newRecord = await ((ReadWriteDBService<Vehicle>)svc).AddNew(vehicle);
+            var newRecord = await svc.AddNew(vehicle);
 
             //Built a valid response
             var response = Request.CreateResponse(HttpStatusCode.Created);

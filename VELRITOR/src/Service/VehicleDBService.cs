@@ -185,17 +185,15 @@ namespace VELRITOR.Service
                 // A single UPDATE with OUTPUT both increments the counter and returns the new
                 // value, so reading and reserving the id happen in one statement. isnull lets an
                 // empty counter start at 1. Example: a stored 41 becomes 42, and 42 is returned.
-                string sql = "UPDATE vehid SET vehid=  isnull(vehid, 0) + 1 output inserted.vehid";
-                cmd.CommandText = sql;
+                cmd.CommandText = "UPDATE vehid SET vehid=  isnull(vehid, 0) + 1 output inserted.vehid";
                 cmd.Transaction = Transaction;
-                object id = await cmd.ExecuteScalarAsync();
-                return Convert.ToInt32(id);
+                return Convert.ToInt32(await cmd.ExecuteScalarAsync());
             }
         }
 
         private Vehicle createModelFromReader(System.Data.IDataReader dataReader)
         {
-            var vehicle = new Vehicle()
+            return new Vehicle()
             {
                 Id = (int)dataReader.GetValue(dataReader.GetOrdinal("vehid")),
                 VIN = dataReader.GetValue(dataReader.GetOrdinal("vin")).ToString(),
@@ -224,7 +222,6 @@ namespace VELRITOR.Service
                     LastName = dataReader.GetValue(dataReader.GetOrdinal("lname")).ToString()
                 }
             };
-            return vehicle;
         }
 
         private SqlCommand createCommand(Vehicle newVehicle)
@@ -265,7 +262,7 @@ namespace VELRITOR.Service
         {
             // rand() returns a value in [0,1), so tStamp gets a new integer from 0 to 9999 on each
             // update. Example: 0.42137 * 10000 casts to 4213.
-            var sql = @"UPDATE vehicle SET
+            return @"UPDATE vehicle SET
                     plate = @plate,
                     year = @year,
                     make = @make,
@@ -287,7 +284,6 @@ namespace VELRITOR.Service
                     alldatacarid = @alldatacarid,
                     tStamp = (select cast(rand() * 10000 AS INT))
                     WHERE vehid = @id";
-            return sql;
         }
         private string createVehicleInsertSQL()
         {
