@@ -35,10 +35,10 @@ namespace NORSATEC.Controllers
         /// <summary>
         /// Initialize Data Context for Customer 
         /// </summary>
-        /// <param name="DBService"></param>
-        public CustomerController(ReadWriteDBService<Customer> DBService)
+        /// <param name="Service"></param>
+        public CustomerController(ReadWriteDBService<Customer> Service)
         {
-            this.svc = DBService;
+            this.svc = Service;
         }
 
         /// <summary>

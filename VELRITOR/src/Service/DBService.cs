@@ -23,7 +23,7 @@ namespace VELRITOR.Service
             StringBuilder searchClauseBuilder = new StringBuilder();
             var paramId = 0;
 
-            foreach (var searchs in searchStrings)
+            foreach (var searchTerm in searchStrings)
             {
                 foreach (string selectedColumn in splitColumns)
                 {
@@ -33,7 +33,7 @@ namespace VELRITOR.Service
 
                 SqlParameter searchParam = dbCommand.CreateParameter();
                 searchParam.ParameterName = "@" + paramId;
-                searchParam.Value = string.Format("{0}{1}{0}", "%", searchs);
+                searchParam.Value = string.Format("{0}{1}{0}", "%", searchTerm);
 
                 dbCommand.Parameters.Add(searchParam);
                 paramId++;

@@ -24,12 +24,12 @@ namespace VELRITOR.Infrastructure.Validators
 
             using (SqlCommand cmdFetchPolicies = new SqlCommand("SELECT [key], [keyvalue] FROM miscdict WHERE [key] like 'enf%'"))
             {
-                using (var dt = service.GetReader(cmdFetchPolicies).Result)
+                using (var dataReader = service.GetReader(cmdFetchPolicies).Result)
                 {
-                    while (dt.Read())
+                    while (dataReader.Read())
                     {
                         // Duplicate keys make Add throw, and each value must convert to bool.
-                        policies.Add(dt[0].ToString(), Convert.ToBoolean(dt[1]));
+                        policies.Add(dataReader[0].ToString(), Convert.ToBoolean(dataReader[1]));
                     }
                 }
             }
