@@ -3,6 +3,10 @@ namespace VELRITOR.Model
     public class Vehicle
     {
         public int Id { get; set; }
+
+        /// <summary>
+        /// Year 0 counts as missing when the year/make/model policy is enforced.
+        /// </summary>
         public int Year { get; set; }
 
         /// <summary>
@@ -28,9 +32,6 @@ namespace VELRITOR.Model
         public string AAIACarID { get; set; } = "";
         public string Engine { get; set; } = "";
 
-        /// <summary>
-        /// Year 0 counts as missing when the year/make/model policy is enforced.
-        /// </summary>
         public int Odometer { get; set; }
         public string Province { get; set; } = "";
         public string Plate { get; set; } = "";
